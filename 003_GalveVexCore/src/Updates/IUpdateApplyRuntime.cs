@@ -1,0 +1,14 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace GalveVex.Core.Updates;
+
+public interface IUpdateApplyRuntime
+{
+    Task WaitForParentAsync(UpdateJob job, CancellationToken token);
+    Task VerifyReleaseAsync(UpdateJob job, CancellationToken token);
+    void AssertNoOtherInstances();
+    Task<int> InstallAsync(UpdateJob job, string directory, CancellationToken token);
+    string? ReadInstalledVersion(UpdateJob job);
+    void Restart(UpdateJob job);
+}
