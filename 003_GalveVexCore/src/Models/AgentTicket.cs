@@ -1,15 +1,5 @@
 namespace GalveVex.Core.Models;
 
-public enum TicketCategory
-{
-    Hardware, Software, Network, Access, Audio, Printer, Email, Security, Other
-}
-
-public enum TicketPriority
-{
-    Low, Normal, High, Critical
-}
-
 public sealed record CreateTicketRequest(
     string Title,
     string Description,

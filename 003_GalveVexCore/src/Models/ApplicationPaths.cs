@@ -1,5 +1,3 @@
-using GalveVex.Core.Enums;
-
 namespace GalveVex.Core.Models;
 
 /// <summary>

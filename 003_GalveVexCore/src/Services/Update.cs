@@ -27,3 +27,5 @@ public interface IUpdateInstaller
     Task<bool> ConfirmAsync(UpdateInfo update);
     Task ApplyAndRestartAsync(DownloadedUpdate update, CancellationToken cancellationToken = default);
 }
+
+public sealed record UpdateInfo(string CurrentVersion, string LatestVersion, UpdateInstallMode InstallMode, string? Sha256, long SizeBytes);

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using GalveVex.Core.Services;
 
 namespace GalveVex.Core.Updates;
 
@@ -12,3 +13,13 @@ public interface IUpdateApplyRuntime
     string? ReadInstalledVersion(UpdateJob job);
     void Restart(UpdateJob job);
 }
+
+public sealed record UpdateJob(
+    int ParentProcessId,
+    long ParentStartTimeUtcTicks,
+    string InstallDirectory,
+    UpdateInstallMode InstallMode,
+    string CurrentVersion,
+    string LatestVersion,
+    string Sha256,
+    long SizeBytes);
