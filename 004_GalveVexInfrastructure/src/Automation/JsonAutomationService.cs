@@ -94,8 +94,8 @@ public sealed class JsonAutomationService : IAutomationService
         AutomationActionKind.CollectDashboard => new ActionRequest(
             "automation." + step.Id, step.Name, "Coletar métricas locais do Dashboard.", ActionRisk.Safe, false, ["Dashboard local"],
             async (ct, _) => { var snapshot = await _dashboard.GetSnapshotAsync(ct).ConfigureAwait(false); return new ActionResult(true, $"Saúde {snapshot.HealthScore}/100; alertas: {snapshot.Alerts.Count}."); }),
-        AutomationActionKind.ExportTickets => new ActionRequest(
-            "automation." + step.Id, step.Name, "Exportar tickets para o diretório Data/Reports.", ActionRisk.Standard, false, ["Data/Reports"],
+        AutomationActionKind.ExportTicketsCsv => new ActionRequest(
+            "automation." + step.Id, step.Name, "Exportar tickets para o diretório Data/Reports.", ActionRisk.Safe, false, ["Data/Reports"],
             async (ct, _) =>
             {
                 // Second-resolution UTC timestamp, e.g. tickets-20240101120000.csv; two exports
@@ -117,7 +117,7 @@ public sealed class JsonAutomationService : IAutomationService
             new("health-check", "Verificação de saúde", "Coleta métricas locais sem alterar o sistema.",
                 [new AutomationStep("health", "Coletar Dashboard", AutomationActionKind.CollectDashboard, false)], true),
             new("ticket-report", "Relatório de tickets", "Gera um relatório local de chamados.",
-                [new AutomationStep("tickets", "Exportar tickets", AutomationActionKind.ExportTickets, true)], true)
+                [new AutomationStep("tickets", "Exportar tickets", AutomationActionKind.ExportTicketsCsv, true)], true)
         };
         Directory.CreateDirectory(_paths.Current.DataDirectory);
         await using var stream = File.Create(FilePath);

@@ -50,7 +50,7 @@ public sealed class PrinterService : IPrinterService
             "printer.install-by-ip",
             "Instalar impressora por IP",
             $"Criar uma porta TCP/IP para {normalizedIp} e instalar a impressora '{name}'.",
-            ActionRisk.ModifiesSystem,
+            ActionRisk.Elevated,
             true,
             new[] { "Impressora: " + name, "Endereço: " + normalizedIp },
             (cancellationToken, progress) => InstallByIpAsync(normalizedIp, name, progress, cancellationToken));

@@ -127,7 +127,7 @@ public sealed class WindowsSecurityService : ISecurityService
                 "security.defender.quick-scan",
                 "Executar varredura rápida do Microsoft Defender",
                 "Inicia uma varredura rápida local no Microsoft Defender. O resultado será registrado pelo Windows.",
-                ActionRisk.ModifiesSystem,
+                ActionRisk.Elevated,
                 true,
                 new[] { "Microsoft Defender", "Arquivos do computador" },
                 async (cancellationToken, progress) =>
