@@ -23,7 +23,9 @@ public sealed class PowerShellExecutor : IPowerShellExecutor
         using var registration = cancellationToken.Register(() => shell.Stop());
         var results = await Task.Run(() => shell.Invoke(), cancellationToken).ConfigureAwait(false);
 
-        if (shell.HadErrors)
+        // HadErrors is also set by errors that the script caught itself; only errors left in the
+        // error stream fail the run.
+        if (shell.HadErrors && shell.Streams.Error.Count > 0)
         {
             var errors = string.Join(Environment.NewLine, shell.Streams.Error.Select(error => error.ToString()));
             throw new InvalidOperationException(errors);

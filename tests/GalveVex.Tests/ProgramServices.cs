@@ -1,23 +1,24 @@
 using Microsoft.Extensions.DependencyInjection;
 using GalveVex.Core.Services;
-using GalveVex.Infrastructure.Storage;
-using GalveVex.Infrastructure.Workspace;
+using GalveVex.Infrastructure;
 using GalveVex.PowerShell;
 
 namespace GalveVex.Tests;
 
 /// <summary>
-/// Composes the services as the program does, with the paths in a temporary folder.
+/// Composes the services as App.OnStartup does, with the paths in a temporary folder and logging
+/// added; change registers what a test puts in place of the program's own.
 /// </summary>
 public static class ProgramServices
 {
-    public static ServiceProvider Create()
+    public static ServiceProvider Create(Action<IServiceCollection>? change = null)
     {
         var services = new ServiceCollection();
-        services.AddSingleton<SqliteDatabase>();
-        services.AddGalveVexWorkspace();
+        services.AddGalveVexInfrastructure();
         services.AddSingleton<IPowerShellExecutor, PowerShellExecutor>();
         services.AddSingleton<IApplicationPaths>(new TemporaryPaths());
+        services.AddLogging();
+        change?.Invoke(services);
         return services.BuildServiceProvider();
     }
 }

@@ -21,6 +21,17 @@ public sealed class SqliteDatabase(IApplicationPaths paths)
             name TEXT NOT NULL,
             serial_number TEXT NOT NULL,
             notes TEXT NOT NULL);
+        CREATE TABLE IF NOT EXISTS audit_entries (
+            id INTEGER PRIMARY KEY AUTOINCREMENT,
+            action_id TEXT NOT NULL,
+            title TEXT NOT NULL,
+            actor TEXT NOT NULL,
+            confirmed INTEGER NOT NULL,
+            success INTEGER NOT NULL,
+            message TEXT NOT NULL,
+            started_at TEXT NOT NULL,
+            completed_at TEXT NOT NULL,
+            error TEXT);
         """;
 
     private readonly SemaphoreSlim _schemaGate = new(1, 1);

@@ -1,0 +1,109 @@
+# Stand-in for Windows: functions named as the Windows cmdlets and programs that GalveVex's
+# PowerShell scripts call. They read and change json files in the folder named by
+# GALVEVEX_WINDOWS_STATE; a control or class missing from the state fails as the cmdlet does on
+# Windows when it can't answer.
+
+function Get-StatePath([string] $Name) {
+    $folder = $env:GALVEVEX_WINDOWS_STATE
+    if (-not $folder) { $folder = Join-Path (Get-Location) 'windows-state' }
+    New-Item -ItemType Directory -Force -Path $folder | Out-Null
+    Join-Path $folder "$Name.json"
+}
+
+function Read-State([string] $Name, $Default = $null) {
+    $path = Get-StatePath $Name
+    if (-not (Test-Path $path)) { return $Default }
+    Get-Content -Raw -Path $path | ConvertFrom-Json -AsHashtable
+}
+
+function Write-State([string] $Name, $Value) {
+    ConvertTo-Json -InputObject $Value -Depth 10 | Set-Content -Path (Get-StatePath $Name) -Encoding utf8
+}
+
+function Read-Control([string] $File, [string] $Key, [string] $Message) {
+    $state = Read-State $File @{}
+    if (-not $state.ContainsKey($Key)) { throw $Message }
+    $state[$Key]
+}
+
+function ConvertTo-Objects($Items) { foreach ($item in @($Items)) { if ($null -ne $item) { [pscustomobject]$item } } }
+
+# Printers (printers.json: Ports and Printers).
+function Get-PrinterPort {
+    [CmdletBinding()] param([string] $Name)
+    $ports = @((Read-State 'printers' @{}).Ports | Where-Object { $_ -and (-not $Name -or $_.Name -eq $Name) })
+    if ($Name -and $ports.Count -eq 0) { Write-Error "No MSFT_PrinterPort objects found with property 'Name' equal to '$Name'." -Category ObjectNotFound; return }
+    ConvertTo-Objects $ports
+}
+
+function Add-PrinterPort {
+    [CmdletBinding()] param([Parameter(Mandatory)] [string] $Name, [Parameter(Mandatory)] [string] $PrinterHostAddress)
+    $state = Read-State 'printers' @{}
+    if (@($state.Ports | Where-Object { $_ -and $_.Name -eq $Name }).Count -gt 0) { throw "The specified port already exists." }
+    $state.Ports = @($state.Ports | Where-Object { $_ }) + @(@{ Name = $Name; PrinterHostAddress = $PrinterHostAddress })
+    Write-State 'printers' $state
+}
+
+function Get-Printer {
+    [CmdletBinding()] param([string] $Name)
+    $printers = @((Read-State 'printers' @{}).Printers | Where-Object { $_ -and (-not $Name -or $_.Name -eq $Name) })
+    if ($Name -and $printers.Count -eq 0) { Write-Error "No MSFT_Printer objects found with property 'Name' equal to '$Name'." -Category ObjectNotFound; return }
+    ConvertTo-Objects $printers
+}
+
+function Add-Printer {
+    [CmdletBinding()] param([Parameter(Mandatory)] [string] $Name, [string] $DriverName, [string] $PortName)
+    $state = Read-State 'printers' @{}
+    if (@($state.Ports | Where-Object { $_ -and $_.Name -eq $PortName }).Count -eq 0) { throw "The specified port does not exist." }
+    if (@($state.Printers | Where-Object { $_ -and $_.Name -eq $Name }).Count -gt 0) { throw "The specified printer already exists." }
+    $state.Printers = @($state.Printers | Where-Object { $_ }) + @(@{ Name = $Name; DriverName = $DriverName; PortName = $PortName })
+    Write-State 'printers' $state
+}
+
+# Security (security.json: Defender, FirewallProfiles, BitLockerVolumes, Tpm, SecureBoot,
+# Administrators; Scans records Start-MpScan).
+function Get-MpComputerStatus { [CmdletBinding()] param() [pscustomobject](Read-Control 'security' 'Defender' 'Microsoft Defender não está disponível.') }
+function Get-NetFirewallProfile { [CmdletBinding()] param() ConvertTo-Objects (Read-Control 'security' 'FirewallProfiles' 'Acesso negado ao firewall.') }
+function Get-Tpm { [CmdletBinding()] param() [pscustomobject](Read-Control 'security' 'Tpm' 'Acesso negado ao TPM.') }
+function Confirm-SecureBootUEFI { [CmdletBinding()] param() [bool](Read-Control 'security' 'SecureBoot' 'Cmdlet not supported on this platform.') }
+
+function Get-BitLockerVolume {
+    [CmdletBinding()] param([string] $MountPoint)
+    ConvertTo-Objects (Read-Control 'security' 'BitLockerVolumes' 'BitLocker não está disponível.' | Where-Object { -not $MountPoint -or $_.MountPoint -eq $MountPoint })
+}
+
+function Get-LocalGroupMember {
+    [CmdletBinding()] param([Parameter(Mandatory)] [string] $Group)
+    $groups = Read-Control 'security' 'Administrators' 'Grupo não encontrado.'
+    if ($Group -notin @('Administradores', 'Administrators')) { throw "Group $Group was not found." }
+    foreach ($member in @($groups)) { [pscustomobject]@{ Name = $member } }
+}
+
+function Start-MpScan {
+    [CmdletBinding()] param([string] $ScanType = 'QuickScan')
+    $state = Read-State 'security' @{}
+    if (-not $state.ContainsKey('Defender')) { throw 'Microsoft Defender não está disponível.' }
+    $state.Scans = @($state.Scans | Where-Object { $_ }) + @(@{ ScanType = $ScanType; StartedAt = (Get-Date).ToString('o') })
+    Write-State 'security' $state
+}
+
+# System Restore (restore.json: Enabled and Points).
+function Checkpoint-Computer {
+    [CmdletBinding()] param([Parameter(Mandatory)] [string] $Description, [string] $RestorePointType = 'MODIFY_SETTINGS')
+    $state = Read-State 'restore' @{}
+    if (-not $state.Enabled) { throw 'A Restauração do Sistema está desativada.' }
+    $state.Points = @($state.Points | Where-Object { $_ }) + @(@{ Description = $Description; Type = $RestorePointType; CreatedAt = (Get-Date).ToString('o') })
+    Write-State 'restore' $state
+}
+
+# CIM (cim.json: one list of instances per class name).
+function Get-CimInstance {
+    [CmdletBinding()] param([Parameter(Mandatory, Position = 0)] [string] $ClassName)
+    $classes = Read-State 'cim' @{}
+    if (-not $classes.ContainsKey($ClassName)) { throw "Invalid class: $ClassName" }
+    ConvertTo-Objects $classes[$ClassName]
+}
+
+Export-ModuleMember -Function Get-PrinterPort, Add-PrinterPort, Get-Printer, Add-Printer, Get-MpComputerStatus,
+    Get-NetFirewallProfile, Get-BitLockerVolume, Get-Tpm, Confirm-SecureBootUEFI, Get-LocalGroupMember, Start-MpScan,
+    Checkpoint-Computer, Get-CimInstance
