@@ -1,4 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+using GalveVex.App.Services;
+using GalveVex.App.ViewModels;
+using GalveVex.Core.Models;
 using GalveVex.Core.Services;
 using GalveVex.Infrastructure;
 using GalveVex.PowerShell;
@@ -6,8 +9,9 @@ using GalveVex.PowerShell;
 namespace GalveVex.Tests;
 
 /// <summary>
-/// Composes the services as App.OnStartup does, with the paths in a temporary folder and logging
-/// added; change registers what a test puts in place of the program's own.
+/// Composes services and view models as App.OnStartup does, with three differences: the paths
+/// point at a temporary folder, logging is added, and the user's Yes/No comes from Confirmation.
+/// change registers what a test puts in place of the program's own.
 /// </summary>
 public static class ProgramServices
 {
@@ -17,8 +21,40 @@ public static class ProgramServices
         services.AddGalveVexInfrastructure();
         services.AddSingleton<IPowerShellExecutor, PowerShellExecutor>();
         services.AddSingleton<IApplicationPaths>(new TemporaryPaths());
+        services.AddSingleton<ScriptedConfirmation>();
+        services.AddSingleton<IActionConfirmationService>(provider => provider.GetRequiredService<ScriptedConfirmation>());
         services.AddLogging();
+        services.AddSingleton<DashboardViewModel>();
+        services.AddSingleton<PrintersViewModel>();
+        services.AddSingleton<NetworkViewModel>();
+        services.AddSingleton<DiagnosticsViewModel>();
+        services.AddSingleton<SecurityViewModel>();
+        services.AddSingleton<DriversViewModel>();
+        services.AddSingleton<CleaningViewModel>();
+        services.AddSingleton<TicketsViewModel>();
+        services.AddSingleton<ReportsViewModel>();
+        services.AddSingleton<SoftwareViewModel>();
+        services.AddSingleton<AutomationViewModel>();
+        services.AddSingleton<AssistantViewModel>();
+        services.AddSingleton<WorkspaceViewModel>();
+        services.AddSingleton<MainViewModel>();
         change?.Invoke(services);
         return services.BuildServiceProvider();
+    }
+}
+
+/// <summary>
+/// The user's answer to every confirmation, set by the test; the previews asked are kept.
+/// </summary>
+public sealed class ScriptedConfirmation : IActionConfirmationService
+{
+    public bool Answer { get; set; }
+
+    public List<ActionPreview> Asked { get; } = [];
+
+    public Task<bool> ConfirmAsync(ActionPreview preview)
+    {
+        Asked.Add(preview);
+        return Task.FromResult(Answer);
     }
 }

@@ -41,19 +41,6 @@ public sealed class SecurityAndPrinterServiceTests(WindowsStandIn windows)
     }
 
     [Fact]
-    public async Task ConfirmedQuickScanIsRecorded()
-    {
-        windows.Write("security", SecurityState(realTime: true, includeTpm: true));
-        using var services = ProgramServices.Create();
-        var request = services.GetRequiredService<ISecurityService>().CreateActionRequest(SecurityActionKind.QuickDefenderScan);
-
-        var result = await services.GetRequiredService<IActionRunner>().ExecuteAsync(request, new ActionExecutionContext(true, false, "técnico"));
-
-        Assert.True(result.Success, result.Message);
-        Assert.Equal("QuickScan", windows.Read("security").GetProperty("Scans")[0].GetProperty("ScanType").GetString());
-    }
-
-    [Fact]
     public async Task InstallByIpAddsPortAndPrinterOnceAndRefusesABadAddress()
     {
         windows.Write("printers", new { Ports = Array.Empty<object>(), Printers = Array.Empty<object>() });

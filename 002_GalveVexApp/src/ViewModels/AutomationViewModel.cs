@@ -62,13 +62,13 @@ public sealed partial class AutomationViewModel : ObservableObject
             return;
         }
 
-        // Every playbook is shown as Medium risk, with its step names listed so the user sees what
+        // Every playbook is shown as Elevated risk, with its step names listed so the user sees what
         // will run.
         var preview = new ActionPreview(
             "automation." + SelectedPlaybook.Id,
             SelectedPlaybook.Name,
             SelectedPlaybook.Description,
-            ActionRisk.Medium,
+            ActionRisk.Elevated,
             false,
             SelectedPlaybook.Steps.Select(step => step.Name).ToArray());
 

@@ -53,8 +53,8 @@ namespace GalveVex.App.ViewModels
             _service = service; _actionRunner = actionRunner; _confirmation = confirmation;
             _refreshTimeout = MaintenanceQuery.ValidateTimeout(refreshTimeout);
             RefreshCommand = new AsyncRelayCommand(RefreshAsync, () => !IsBusy);
-            RepairSfcCommand = new AsyncRelayCommand(() => RunRepairAsync(DiagnosticRepairKind.SfcScan), () => !IsBusy);
-            RepairDismCommand = new AsyncRelayCommand(() => RunRepairAsync(DiagnosticRepairKind.DismRestoreHealth), () => !IsBusy);
+            RepairSfcCommand = new AsyncRelayCommand(() => RunRepairAsync(DiagnosticRepairKind.SystemFileChecker), () => !IsBusy);
+            RepairDismCommand = new AsyncRelayCommand(() => RunRepairAsync(DiagnosticRepairKind.DeploymentImageServicing), () => !IsBusy);
             CancelRefreshCommand = new RelayCommand(() => MaintenanceQuery.RequestCancellation(_refreshCancellation), () => IsRefreshing);
         }
 
@@ -74,18 +74,18 @@ namespace GalveVex.App.ViewModels
                 // ConfigureAwait(true) resumes on the captured context, so the bound collections
                 // and properties below change on the thread that started the refresh.
                 var snapshot = await _query.RunAsync(
-                    (_, token) => _service.GetSnapshotAsync(token), 
-                    _refreshTimeout, cancellation.Token, "diagnósticos").ConfigureAwait(true);
+                    token => _service.GetSnapshotAsync(token),
+                    _refreshTimeout, cancellation.Token).ConfigureAwait(true);
                 Disks.Clear(); foreach (var disk in snapshot.Disks) Disks.Add(disk);
                 RecentCriticalEvents.Clear(); foreach (var error in snapshot.RecentCriticalEvents) RecentCriticalEvents.Add(error);
                 Recommendations.Clear(); foreach (var rec in snapshot.Recommendations) Recommendations.Add(rec);
-                // Blank or whitespace OS text shows as "Indisponível". Uptime falls back only when
-                // null, so an empty string is shown as is.
+                // Blank or whitespace OS text shows as "Indisponível". Uptime is shown in days, hours
+                // and minutes; the snapshot's Error, when a part failed, becomes the status.
                 OperatingSystem = string.IsNullOrWhiteSpace(snapshot.OperatingSystem) ? "Indisponível" : snapshot.OperatingSystem!;
                 OsVersion = string.IsNullOrWhiteSpace(snapshot.OsVersion) ? "Indisponível" : snapshot.OsVersion!;
-                UptimeText = snapshot.UptimeText ?? "Indisponível";
+                UptimeText = $"{(int)snapshot.Uptime.TotalDays} d {snapshot.Uptime.Hours} h {snapshot.Uptime.Minutes} min";
                 LastRefreshSucceeded = true;
-                StatusMessage = snapshot.StatusMessage;
+                StatusMessage = snapshot.Error ?? "Diagnóstico atualizado.";
             }
             catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException)
             { LastRefreshSucceeded = false; StatusMessage = ex.Message; }

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using GalveVex.App.Services;
 using GalveVex.Core.Models;
 using GalveVex.Core.Services;
+using GalveVex.Infrastructure.Drivers;
 
 namespace GalveVex.App.ViewModels
 {
@@ -82,12 +83,12 @@ namespace GalveVex.App.ViewModels
                 // Resuming on the captured context keeps the Drivers changes on the thread that
                 // started the refresh, which a WPF binding to this collection expects.
                 var inventory = await _query.RunAsync(
-                    (_, token) => _service.GetInventoryAsync(token),
-                    _refreshTimeout, cancellation.Token, "inventário de drivers").ConfigureAwait(true);
+                    token => _service.GetInventoryAsync(token),
+                    _refreshTimeout, cancellation.Token).ConfigureAwait(true);
                 Drivers.Clear();
-                foreach (var driver in inventory.Drivers) Drivers.Add(driver);
+                foreach (var driver in inventory.Devices) Drivers.Add(driver);
                 LastRefreshSucceeded = true;
-                StatusMessage = inventory.StatusMessage;
+                StatusMessage = inventory.Message;
             }
             catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or InvalidDriverDataException)
             { LastRefreshSucceeded = false; StatusMessage = ex.Message; }

@@ -70,7 +70,7 @@ public sealed partial class SecurityViewModel : ObservableObject
     /// </summary>
     private async Task RunQuickScanAsync()
     {
-        var request = _service.CreateActionRequest(SecurityActionKind.QuickScan);
+        var request = _service.CreateActionRequest(SecurityActionKind.QuickDefenderScan);
         var preview = await _actionRunner.PreviewAsync(request).ConfigureAwait(true);
         if (!await _confirmation.ConfirmAsync(preview).ConfigureAwait(true))
         {

@@ -33,7 +33,7 @@ public sealed partial class TicketsViewModel : ObservableObject
     private string description = string.Empty;
 
     [ObservableProperty]
-    private TicketCategory category = TicketCategory.Other;
+    private TicketCategory category = TicketCategory.Outro;
 
     [ObservableProperty]
     private TicketPriority priority = TicketPriority.Normal;
@@ -217,7 +217,7 @@ public sealed partial class TicketsViewModel : ObservableObject
         {
             var updated = await _service.SetStatusAsync(
                 SelectedTicket.Id,
-                TicketStatus.Resolved).ConfigureAwait(true);
+                TicketStatus.Resolvido).ConfigureAwait(true);
             // Set before the refresh so the selection is restored by the updated ticket's Id.
             SelectedTicket = updated;
             await RefreshAsync().ConfigureAwait(true);
