@@ -30,6 +30,9 @@ public static class InfrastructureRegistration
         services.TryAddSingleton<IDiagnosticAssistant, OfflineDiagnosticAssistant>();
         services.TryAddSingleton<IDashboardService, SystemMetricsService>();
         services.TryAddSingleton<INetworkConsentStore, NetworkConsentStore>();
+        services.TryAddSingleton<INetworkDiscoveryBackend, WindowsNetworkDiscoveryBackend>();
+        services.TryAddSingleton<INetworkTopologyScanner, NetworkTopologyScanner>();
+        services.TryAddSingleton<INetworkScanner>(provider => provider.GetRequiredService<INetworkTopologyScanner>());
         services.TryAddSingleton<IPrinterService, PrinterService>();
         services.TryAddSingleton<IReportService, FileReportService>();
         services.TryAddSingleton<ISecurityService, WindowsSecurityService>();
