@@ -4,6 +4,7 @@ using GalveVex.Core.Services;
 using GalveVex.Infrastructure.Actions;
 using GalveVex.Infrastructure.Automation;
 using GalveVex.Infrastructure.Dashboard;
+using GalveVex.Infrastructure.Diagnostics;
 using GalveVex.Infrastructure.Network;
 using GalveVex.Infrastructure.Printers;
 using GalveVex.Infrastructure.Security;
@@ -29,6 +30,7 @@ public static class InfrastructureRegistration
         services.TryAddSingleton<IAutomationService, JsonAutomationService>();
         services.TryAddSingleton<IDiagnosticAssistant, OfflineDiagnosticAssistant>();
         services.TryAddSingleton<IDashboardService, SystemMetricsService>();
+        services.TryAddSingleton<IDiagnosticService, WindowsDiagnosticService>();
         services.TryAddSingleton<INetworkConsentStore, NetworkConsentStore>();
         services.TryAddSingleton<INetworkDiscoveryBackend, WindowsNetworkDiscoveryBackend>();
         services.TryAddSingleton<INetworkTopologyScanner, NetworkTopologyScanner>();

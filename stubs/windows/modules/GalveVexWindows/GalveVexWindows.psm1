@@ -104,6 +104,36 @@ function Get-CimInstance {
     ConvertTo-Objects $classes[$ClassName]
 }
 
+# Diagnostics (diagnostics.json: PhysicalDisks, Events with LogName and Level, SystemFilesCorrupt,
+# ComponentStoreCorrupt; Repairs records sfc and DISM runs).
+function Get-PhysicalDisk { [CmdletBinding()] param() ConvertTo-Objects (Read-Control 'diagnostics' 'PhysicalDisks' 'Acesso negado ao armazenamento.') }
+
+function Get-WinEvent {
+    [CmdletBinding()] param([hashtable] $FilterHashtable, [int] $MaxEvents = [int]::MaxValue)
+    $events = @(Read-Control 'diagnostics' 'Events' 'O log de eventos não está acessível.' | Where-Object {
+        $_.LogName -eq $FilterHashtable.LogName -and $_.Level -in @($FilterHashtable.Level) -and [datetime]$_.TimeCreated -ge $FilterHashtable.StartTime })
+    if ($events.Count -eq 0) { Write-Error 'No events were found that match the specified selection criteria.' -ErrorId 'NoMatchingEventsFound'; return }
+    ConvertTo-Objects ($events | Sort-Object { [datetime]$_.TimeCreated } -Descending | Select-Object -First $MaxEvents)
+}
+
+function Invoke-Repair([string] $Program, [string] $Key, [string] $Repaired, [string] $Clean) {
+    $state = Read-State 'diagnostics' @{}
+    $state.Repairs = @($state.Repairs | Where-Object { $_ }) + @(@{ Program = $Program; At = (Get-Date).ToString('o') })
+    if ($state[$Key]) { $state[$Key] = $false; $Repaired } else { $Clean }
+    Write-State 'diagnostics' $state
+    $global:LASTEXITCODE = 0
+}
+
+function sfc {
+    if ($args -notcontains '/scannow') { 'Uso: sfc /scannow'; $global:LASTEXITCODE = 1; return }
+    Invoke-Repair 'sfc' 'SystemFilesCorrupt' 'A Proteção de Recursos do Windows encontrou arquivos corrompidos e os reparou.' 'A Proteção de Recursos do Windows não encontrou violações de integridade.'
+}
+
+function DISM {
+    if (($args -join ' ') -notmatch '/Online /Cleanup-Image /RestoreHealth') { 'Erro: 87'; $global:LASTEXITCODE = 87; return }
+    Invoke-Repair 'DISM' 'ComponentStoreCorrupt' 'A operação de restauração foi concluída com êxito.' 'Nenhuma corrupção do repositório de componentes foi detectada.'
+}
+
 Export-ModuleMember -Function Get-PrinterPort, Add-PrinterPort, Get-Printer, Add-Printer, Get-MpComputerStatus,
     Get-NetFirewallProfile, Get-BitLockerVolume, Get-Tpm, Confirm-SecureBootUEFI, Get-LocalGroupMember, Start-MpScan,
-    Checkpoint-Computer, Get-CimInstance
+    Checkpoint-Computer, Get-CimInstance, Get-PhysicalDisk, Get-WinEvent, sfc, DISM
