@@ -37,6 +37,7 @@ public static class InfrastructureRegistration
         services.TryAddSingleton<INetworkScanner>(provider => provider.GetRequiredService<INetworkTopologyScanner>());
         services.TryAddSingleton<IPrinterService, PrinterService>();
         services.TryAddSingleton<IReportService, FileReportService>();
+        services.TryAddSingleton<ITicketService, SqliteTicketService>();
         services.TryAddSingleton<ISecurityService, WindowsSecurityService>();
         return services.AddGalveVexWorkspace();
     }

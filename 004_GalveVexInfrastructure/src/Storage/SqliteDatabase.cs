@@ -32,6 +32,24 @@ public sealed class SqliteDatabase(IApplicationPaths paths)
             started_at TEXT NOT NULL,
             completed_at TEXT NOT NULL,
             error TEXT);
+        CREATE TABLE IF NOT EXISTS tickets (
+            id INTEGER PRIMARY KEY AUTOINCREMENT,
+            title TEXT NOT NULL,
+            description TEXT NOT NULL,
+            category TEXT NOT NULL,
+            priority TEXT NOT NULL,
+            status TEXT NOT NULL,
+            requester TEXT NOT NULL,
+            assignee TEXT,
+            created_at TEXT NOT NULL,
+            updated_at TEXT NOT NULL,
+            diagnostic_attachment_path TEXT);
+        CREATE TABLE IF NOT EXISTS ticket_comments (
+            id INTEGER PRIMARY KEY AUTOINCREMENT,
+            ticket_id INTEGER NOT NULL REFERENCES tickets(id),
+            author TEXT NOT NULL,
+            body TEXT NOT NULL,
+            created_at TEXT NOT NULL);
         """;
 
     private readonly SemaphoreSlim _schemaGate = new(1, 1);
