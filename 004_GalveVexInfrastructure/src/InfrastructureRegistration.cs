@@ -5,6 +5,7 @@ using GalveVex.Infrastructure.Actions;
 using GalveVex.Infrastructure.Automation;
 using GalveVex.Infrastructure.Dashboard;
 using GalveVex.Infrastructure.Diagnostics;
+using GalveVex.Infrastructure.Drivers;
 using GalveVex.Infrastructure.Network;
 using GalveVex.Infrastructure.Printers;
 using GalveVex.Infrastructure.Security;
@@ -31,6 +32,7 @@ public static class InfrastructureRegistration
         services.TryAddSingleton<IDiagnosticAssistant, OfflineDiagnosticAssistant>();
         services.TryAddSingleton<IDashboardService, SystemMetricsService>();
         services.TryAddSingleton<IDiagnosticService, WindowsDiagnosticService>();
+        services.TryAddSingleton<IDriverService, WindowsDriverService>();
         services.TryAddSingleton<INetworkConsentStore, NetworkConsentStore>();
         services.TryAddSingleton<INetworkDiscoveryBackend, WindowsNetworkDiscoveryBackend>();
         services.TryAddSingleton<INetworkTopologyScanner, NetworkTopologyScanner>();

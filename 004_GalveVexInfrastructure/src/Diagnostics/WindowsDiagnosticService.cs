@@ -1,6 +1,7 @@
 using System.Text.Json;
 using GalveVex.Core.Models;
 using GalveVex.Core.Services;
+using GalveVex.Infrastructure.Actions;
 
 namespace GalveVex.Infrastructure.Diagnostics;
 
@@ -72,16 +73,13 @@ public sealed class WindowsDiagnosticService(IPowerShellExecutor powerShell) : I
         _ => throw new ArgumentOutOfRangeException(nameof(repair), repair, "Reparo não suportado.")
     };
 
-    private sealed record RepairPayload(int? ExitCode, string? Output);
-
     private ActionRequest CreateRequest(string id, string title, string description, string command, string[] resources) => new(
         id, title, description, ActionRisk.Elevated, true, resources,
         async (cancellationToken, progress) =>
         {
             progress?.Report(new ActionProgress("Executando " + command + "…", 5));
-            var json = await powerShell.ExecuteAsync($"$output = {command} 2>&1 | Out-String; [pscustomobject]@{{ ExitCode = $LASTEXITCODE; Output = $output }} | ConvertTo-Json -Compress", cancellationToken).ConfigureAwait(false);
-            var result = JsonSerializer.Deserialize<RepairPayload>(json) ?? new RepairPayload(null, "");
+            var result = await PowerShellCommand.RunAsync(powerShell, command, command, cancellationToken).ConfigureAwait(false);
             progress?.Report(new ActionProgress("Reparo concluído.", 100));
-            return new ActionResult(result.ExitCode == 0, $"{command} terminou com código {result.ExitCode}. {result.Output?.Trim()}");
+            return result;
         });
 }

@@ -134,6 +134,49 @@ function DISM {
     Invoke-Repair 'DISM' 'ComponentStoreCorrupt' 'A operação de restauração foi concluída com êxito.' 'Nenhuma corrupção do repositório de componentes foi detectada.'
 }
 
+# Drivers (cim.json Win32_PnPSignedDriver and Win32_PnPEntity; DriverStore/<published name> holds
+# the files of each added driver). Get-AuthenticodeSignature is PowerShell's own cmdlet, loaded with
+# every runspace, so no module can stand in for it; a driver added here is unsigned.
+function Get-DriverStorePath([string] $PublishedName) { Join-Path (Split-Path (Get-StatePath 'cim')) "DriverStore/$PublishedName" }
+
+function Add-StoreDriver([string] $InfPath) {
+    $version = @{}; $section = ''
+    foreach ($line in Get-Content -LiteralPath $InfPath) {
+        if ($line -match '^\s*\[(.+)\]') { $section = $Matches[1]; continue }
+        if ($section -eq 'Version' -and $line -match '^\s*(\w+)\s*=\s*(.+?)\s*$') { $version[$Matches[1]] = $Matches[2].Trim('"') }
+    }
+    $classes = Read-State 'cim' @{}
+    $drivers = @($classes['Win32_PnPSignedDriver'] | Where-Object { $_ })
+    $number = 1; while (@($drivers | Where-Object { $_.InfName -eq "oem$number.inf" }).Count -gt 0) { $number++ }
+    $published = "oem$number.inf"
+    $store = Get-DriverStorePath $published
+    New-Item -ItemType Directory -Force -Path $store | Out-Null
+    Copy-Item -Path (Join-Path (Split-Path $InfPath) '*') -Destination $store
+    $date, $driverVersion = "$($version['DriverVer'])" -split ','
+    $deviceId = "ROOT\GALVEVEX\{0:D4}" -f $number
+    $classes['Win32_PnPSignedDriver'] = $drivers + @(@{
+        DeviceID = $deviceId; DeviceName = [IO.Path]::GetFileNameWithoutExtension($InfPath); Manufacturer = $version['Provider']
+        DeviceClass = $version['Class']; InfName = $published; DriverProviderName = $version['Provider']; DriverVersion = $driverVersion
+        DriverDate = $(if ($date) { ([datetime]$date).ToString('o') }); IsSigned = $false; Signer = $null })
+    $classes['Win32_PnPEntity'] = @($classes['Win32_PnPEntity'] | Where-Object { $_ }) + @(@{ DeviceID = $deviceId; ConfigManagerErrorCode = 0; Status = 'OK' })
+    Write-State 'cim' $classes
+    "Pacote de driver adicionado com êxito. Nome publicado: $published"
+}
+
+function pnputil {
+    $global:LASTEXITCODE = 0
+    switch ($args[0]) {
+        '/add-driver' { Add-StoreDriver $args[1] }
+        '/export-driver' {
+            $store = Get-DriverStorePath $args[1]
+            if (-not (Test-Path $store)) { "Pacote de driver $($args[1]) não encontrado."; $global:LASTEXITCODE = 2; return }
+            Copy-Item -Path (Join-Path $store '*') -Destination $args[2]
+            "Pacote de driver exportado com êxito."
+        }
+        default { 'Parâmetros inválidos.'; $global:LASTEXITCODE = 87 }
+    }
+}
+
 Export-ModuleMember -Function Get-PrinterPort, Add-PrinterPort, Get-Printer, Add-Printer, Get-MpComputerStatus,
     Get-NetFirewallProfile, Get-BitLockerVolume, Get-Tpm, Confirm-SecureBootUEFI, Get-LocalGroupMember, Start-MpScan,
-    Checkpoint-Computer, Get-CimInstance, Get-PhysicalDisk, Get-WinEvent, sfc, DISM
+    Checkpoint-Computer, Get-CimInstance, Get-PhysicalDisk, Get-WinEvent, sfc, DISM, pnputil
