@@ -9,6 +9,7 @@ using GalveVex.Infrastructure.Drivers;
 using GalveVex.Infrastructure.Network;
 using GalveVex.Infrastructure.Printers;
 using GalveVex.Infrastructure.Security;
+using GalveVex.Infrastructure.Software;
 using GalveVex.Infrastructure.Storage;
 using GalveVex.Infrastructure.Support;
 using GalveVex.Infrastructure.Workspace;
@@ -41,6 +42,7 @@ public static class InfrastructureRegistration
         services.TryAddSingleton<IReportService, FileReportService>();
         services.TryAddSingleton<ITicketService, SqliteTicketService>();
         services.TryAddSingleton<ISecurityService, WindowsSecurityService>();
+        services.TryAddSingleton<ISoftwareService, WindowsSoftwareService>();
         return services.AddGalveVexWorkspace();
     }
 }

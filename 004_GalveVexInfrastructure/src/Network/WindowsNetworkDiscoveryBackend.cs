@@ -1,8 +1,8 @@
-using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using GalveVex.Core.Models;
 using GalveVex.Core.Services;
+using GalveVex.Infrastructure.Actions;
 
 namespace GalveVex.Infrastructure.Network;
 
@@ -39,7 +39,7 @@ public sealed class WindowsNetworkDiscoveryBackend : INetworkDiscoveryBackend
 
     public async Task<string> ReadArpAsync(NetworkAdapterInfo adapter, CancellationToken cancellationToken)
     {
-        var (exitCode, output) = await RunAsync("arp.exe", ["-a", "-N", adapter.LocalAddress], cancellationToken).ConfigureAwait(false);
+        var (exitCode, output) = await WindowsProgram.RunAsync("arp.exe", ["-a", "-N", adapter.LocalAddress], cancellationToken).ConfigureAwait(false);
         return exitCode == 0 ? output : throw new InvalidOperationException("arp.exe não listou a interface " + adapter.LocalAddress + ".");
     }
 
@@ -48,20 +48,8 @@ public sealed class WindowsNetworkDiscoveryBackend : INetworkDiscoveryBackend
     /// </summary>
     public async Task<string> ResolveNameAsync(string address, CancellationToken cancellationToken)
     {
-        var (_, output) = await RunAsync("nslookup.exe", [address], cancellationToken).ConfigureAwait(false);
+        var (_, output) = await WindowsProgram.RunAsync("nslookup.exe", [address], cancellationToken).ConfigureAwait(false);
         var line = output.Split('\n').FirstOrDefault(item => item.StartsWith("Name:", StringComparison.OrdinalIgnoreCase));
         return line is null ? "" : line["Name:".Length..].Trim();
-    }
-
-    private static async Task<(int ExitCode, string Output)> RunAsync(string fileName, string[] arguments, CancellationToken cancellationToken)
-    {
-        var start = new ProcessStartInfo(fileName) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start) ?? throw new InvalidOperationException(fileName + " não iniciou.");
-        var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
-        _ = process.StandardError.ReadToEndAsync(cancellationToken);
-        try { await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false); }
-        catch (OperationCanceledException) { process.Kill(true); throw; }
-        return (process.ExitCode, await output.ConfigureAwait(false));
     }
 }
