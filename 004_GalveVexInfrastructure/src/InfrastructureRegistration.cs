@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using GalveVex.Core.Services;
 using GalveVex.Infrastructure.Actions;
 using GalveVex.Infrastructure.Automation;
+using GalveVex.Infrastructure.Cleaning;
 using GalveVex.Infrastructure.Dashboard;
 using GalveVex.Infrastructure.Diagnostics;
 using GalveVex.Infrastructure.Drivers;
@@ -30,6 +31,7 @@ public static class InfrastructureRegistration
         services.TryAddSingleton<IRestorePointService, WindowsRestorePointService>();
         services.TryAddSingleton<IActionRunner, ActionRunner>();
         services.TryAddSingleton<IAutomationService, JsonAutomationService>();
+        services.TryAddSingleton<ICleaningService, CleaningService>();
         services.TryAddSingleton<IDiagnosticAssistant, OfflineDiagnosticAssistant>();
         services.TryAddSingleton<IDashboardService, SystemMetricsService>();
         services.TryAddSingleton<IDiagnosticService, WindowsDiagnosticService>();

@@ -70,11 +70,12 @@ public sealed class DiagnosticsTests(WindowsStandIn windows)
         windows.Write("cim", new { });
         windows.Write("diagnostics", new { });
         using var services = ProgramServices.Create();
-        var diagnostics = services.GetRequiredService<DiagnosticsViewModel>();
+        var main = services.GetRequiredService<MainViewModel>();
 
-        await diagnostics.RefreshAsync();
+        await main.LoadModuleAsync("diagnostics");
 
-        Assert.False(diagnostics.LastRefreshSucceeded);
-        Assert.StartsWith("O Windows não retornou dados de diagnóstico", diagnostics.StatusMessage);
+        Assert.False(main.Diagnostics.LastRefreshSucceeded);
+        Assert.StartsWith("O Windows não retornou dados de diagnóstico", main.Diagnostics.StatusMessage);
+        Assert.StartsWith("Consulta incompleta", main.LoadStatus);
     }
 }

@@ -13,9 +13,10 @@ public sealed class ViewModelTests(WindowsStandIn windows)
     public async Task DashboardShowsThisMachinesDiskAndTheReadingsWmiCannotGive()
     {
         using var services = ProgramServices.Create();
-        var dashboard = services.GetRequiredService<DashboardViewModel>();
+        var main = services.GetRequiredService<MainViewModel>();
+        var dashboard = main.Dashboard;
 
-        await dashboard.RefreshAsync();
+        await main.InitializeAsync();
 
         var drive = new DriveInfo("C:\\");
         Assert.Equal((drive.AvailableFreeSpace / 1024d / 1024 / 1024).ToString("0.0", new System.Globalization.CultureInfo("pt-BR")) + " GB", dashboard.FreeDisk);
@@ -23,6 +24,7 @@ public sealed class ViewModelTests(WindowsStandIn windows)
         Assert.Equal(("Indisponível", "Indisponível", "Sim"), (dashboard.CpuUsage, dashboard.HealthScore, dashboard.Administrator));
         Assert.Contains("CPU: medição indisponível nesta consulta.", dashboard.Alerts);
         Assert.Contains("Memória: medição indisponível nesta consulta.", dashboard.Alerts);
+        Assert.Equal("Pronto · consulte o estado da operação na área de trabalho", main.LoadStatus);
     }
 
     [Fact]
