@@ -31,7 +31,7 @@ public sealed class WindowsWorkspaceToolsService : IWorkspaceToolsService
     {
         var entry = Catalog.FirstOrDefault(item => item.Tool.Id == toolId);
         if (entry.Tool is null) throw new ArgumentException("Ferramenta desconhecida: " + toolId, nameof(toolId));
-        using var _ = Process.Start(new ProcessStartInfo(entry.FileName, entry.Arguments) { UseShellExecute = false });
+        using var _ = Process.Start(new ProcessStartInfo(entry.FileName, entry.Arguments) { UseShellExecute = true });
     }
 
     public async Task<DiagnosticCompletion> RunAsync(WorkspaceDiagnostic diagnostic, string host, IProgress<string>? output = null, CancellationToken cancellationToken = default)
