@@ -12,7 +12,7 @@ public sealed class WindowsRestorePointService(IPowerShellExecutor powerShell, I
     {
         try
         {
-            await powerShell.ExecuteAsync($"Checkpoint-Computer -Description '{description.Replace("'", "''", StringComparison.Ordinal)}' -RestorePointType MODIFY_SETTINGS -ErrorAction Stop", cancellationToken).ConfigureAwait(false);
+            await powerShell.ExecuteAsync($"Checkpoint-Computer -Description {PowerShellCommand.Quote(description)} -RestorePointType MODIFY_SETTINGS -ErrorAction Stop", cancellationToken).ConfigureAwait(false);
             return true;
         }
         catch (OperationCanceledException) { throw; }
