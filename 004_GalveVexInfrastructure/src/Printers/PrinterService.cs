@@ -24,7 +24,7 @@ public sealed class PrinterService : IPrinterService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var printers = new List<PrinterInfo>();
-            using var searcher = new ManagementObjectSearcher("SELECT Name, Status, DriverName, PortName, Default, Network, ComputerName FROM Win32_Printer");
+            using var searcher = new ManagementObjectSearcher("SELECT Name, Status, DriverName, PortName, Default, Network, SystemName FROM Win32_Printer");
             foreach (ManagementObject item in searcher.Get())
             {
                 printers.Add(new PrinterInfo(
@@ -34,7 +34,7 @@ public sealed class PrinterService : IPrinterService
                     Convert.ToString(item["PortName"]) ?? "Desconhecida",
                     Convert.ToBoolean(item["Default"] ?? false),
                     Convert.ToBoolean(item["Network"] ?? false),
-                    Convert.ToString(item["ComputerName"])));
+                    Convert.ToString(item["SystemName"])));
             }
 
             // Sorted by name so the list order is stable between refreshes.
