@@ -36,10 +36,11 @@ public sealed class WorkspaceServicesTests(WindowsStandIn windows)
         var paths = services.GetRequiredService<IApplicationPaths>().Current;
         await services.GetRequiredService<IWorkspaceClientStore>().SaveClientAsync(new WorkspaceClient(0, "Cliente", "", ""));
         File.WriteAllText(Path.Combine(paths.DataDirectory, "network-consent.json"), "{\"Granted\":true}");
-        File.WriteAllText(Path.Combine(paths.DataDirectory, "automations.json"), "[]");
         var backup = services.GetRequiredService<IWorkspaceBackupService>();
         var zip = Path.Combine(paths.RootDirectory, "backup.zip");
 
+        await backup.ExportAsync(zip);
+        File.WriteAllText(Path.Combine(paths.DataDirectory, "automations.json"), "[]");
         var exported = await backup.ExportAsync(zip);
         var target = Path.Combine(paths.RootDirectory, "restored");
         var restored = await backup.RestoreAsync(zip, target);

@@ -15,6 +15,7 @@ public sealed class WorkspaceBackupService(IApplicationPaths paths) : IWorkspace
         var destination = Path.GetFullPath(zipPath);
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         var settings = Directory.EnumerateFiles(paths.Current.DataDirectory, "*.json", SearchOption.TopDirectoryOnly).ToArray();
+        File.Delete(destination); // the user chose to replace an existing backup
         await using (var archive = await ZipFile.OpenAsync(destination, ZipArchiveMode.Create, cancellationToken).ConfigureAwait(false))
         {
             foreach (var file in settings.Prepend(paths.Current.DatabasePath).Where(File.Exists))
