@@ -52,12 +52,14 @@ public sealed class SecurityAndPrinterServiceTests(WindowsStandIn windows)
         var first = await runner.ExecuteAsync(printers.CreateInstallByIpRequest("192.0.2.50", "Recepção"), context);
         var second = await runner.ExecuteAsync(printers.CreateInstallByIpRequest("192.0.2.50", "Recepção"), context);
         var invalid = await runner.ExecuteAsync(printers.CreateInstallByIpRequest("999.1.1"), context);
+        var typographicQuote = await runner.ExecuteAsync(printers.CreateInstallByIpRequest("192.0.2.51", "Sala d’Ouro"), context);
 
         Assert.True(first.Success, first.Message);
         Assert.True(second.Success, second.Message);
         var state = windows.Read("printers");
-        Assert.Equal("IP_192_0_2_50", Assert.Single(state.GetProperty("Ports").EnumerateArray()).GetProperty("Name").GetString());
-        Assert.Equal("Recepção", Assert.Single(state.GetProperty("Printers").EnumerateArray()).GetProperty("Name").GetString());
+        Assert.Equal(["IP_192_0_2_50", "IP_192_0_2_51"], state.GetProperty("Ports").EnumerateArray().Select(port => port.GetProperty("Name").GetString()));
+        Assert.Equal(["Recepção", "Sala d’Ouro"], state.GetProperty("Printers").EnumerateArray().Select(printer => printer.GetProperty("Name").GetString()));
         Assert.Equal(ActionResult.Failed("Informe um endereço IPv4 válido."), invalid);
+        Assert.True(typographicQuote.Success, typographicQuote.Message);
     }
 }

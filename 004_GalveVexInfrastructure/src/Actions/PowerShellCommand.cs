@@ -19,7 +19,8 @@ internal static class PowerShellCommand
     }
 
     /// <summary>
-    /// Quotes a value for a PowerShell single-quoted string.
+    /// Quotes a value for a PowerShell single-quoted string, doubling every quote PowerShell reads
+    /// as single, the typographic ones included.
     /// </summary>
-    public static string Quote(string value) => "'" + value.Replace("'", "''", StringComparison.Ordinal) + "'";
+    public static string Quote(string value) => "'" + System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 }

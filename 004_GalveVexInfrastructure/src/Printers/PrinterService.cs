@@ -25,16 +25,20 @@ public sealed class PrinterService : IPrinterService
             cancellationToken.ThrowIfCancellationRequested();
             var printers = new List<PrinterInfo>();
             using var searcher = new ManagementObjectSearcher("SELECT Name, Status, DriverName, PortName, Default, Network, SystemName FROM Win32_Printer");
-            foreach (ManagementObject item in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject item in results)
             {
-                printers.Add(new PrinterInfo(
-                    Convert.ToString(item["Name"]) ?? "Sem nome",
-                    Convert.ToString(item["Status"]) ?? "Desconhecido",
-                    Convert.ToString(item["DriverName"]) ?? "Desconhecido",
-                    Convert.ToString(item["PortName"]) ?? "Desconhecida",
-                    Convert.ToBoolean(item["Default"] ?? false),
-                    Convert.ToBoolean(item["Network"] ?? false),
-                    Convert.ToString(item["SystemName"])));
+                using (item)
+                {
+                    printers.Add(new PrinterInfo(
+                        item["Name"]?.ToString() ?? "Sem nome",
+                        item["Status"]?.ToString() ?? "Desconhecido",
+                        item["DriverName"]?.ToString() ?? "Desconhecido",
+                        item["PortName"]?.ToString() ?? "Desconhecida",
+                        Convert.ToBoolean(item["Default"] ?? false),
+                        Convert.ToBoolean(item["Network"] ?? false),
+                        item["SystemName"]?.ToString()));
+                }
             }
 
             // Sorted by name so the list order is stable between refreshes.
@@ -90,10 +94,11 @@ public sealed class PrinterService : IPrinterService
     }
 
     /// <summary>
-    /// Doubles single quotes so values stay inside PowerShell single-quoted strings.
+    /// Doubles single quotes, the typographic ones PowerShell also reads as quotes included, so
+    /// values stay inside PowerShell single-quoted strings.
     /// </summary>
     private static string EscapePowerShell(string value)
     {
-        return value.Replace("'", "''", StringComparison.Ordinal);
+        return System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0");
     }
 }
