@@ -128,13 +128,15 @@ public partial class App : Application
     }
 
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
             // The host is stopped and disposed before the log is flushed, so entries written
             // during service shutdown are kept. Hosted services get a 3-second token to stop.
-            await _host.StopAsync(TimeSpan.FromSeconds(3));
+            // The wait is synchronous: the dispatcher is stopping, so an await continuation
+            // posted to it might never run.
+            _host.StopAsync(TimeSpan.FromSeconds(3)).GetAwaiter().GetResult();
             _host.Dispose();
         }
         Log.CloseAndFlush();

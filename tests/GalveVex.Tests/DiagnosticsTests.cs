@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using GalveVex.App.ViewModels;
+using GalveVex.Core.Services;
 using Xunit;
 
 namespace GalveVex.Tests;
@@ -77,5 +78,11 @@ public sealed class DiagnosticsTests(WindowsStandIn windows)
         Assert.False(main.Diagnostics.LastRefreshSucceeded);
         Assert.StartsWith("O Windows não retornou dados de diagnóstico", main.Diagnostics.StatusMessage);
         Assert.StartsWith("Consulta incompleta", main.LoadStatus);
+
+        // A query slower than the refresh timeout ends the refresh with the timeout message.
+        var slow = new DiagnosticsViewModel(services.GetRequiredService<IDiagnosticService>(), services.GetRequiredService<IActionRunner>(),
+            services.GetRequiredService<ScriptedConfirmation>(), TimeSpan.FromMilliseconds(1));
+        await slow.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal((false, "A consulta excedeu o tempo limite."), (slow.LastRefreshSucceeded, slow.StatusMessage));
     }
 }

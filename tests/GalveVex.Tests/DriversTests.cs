@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using GalveVex.App.ViewModels;
 using GalveVex.Core.Models;
+using GalveVex.Core.Services;
 using Xunit;
 
 namespace GalveVex.Tests;
@@ -29,6 +30,11 @@ public sealed class DriversTests(WindowsStandIn windows)
         Assert.Equal(["Intel Ethernet", "Realtek Audio"], drivers.Drivers.Select(driver => driver.DeviceName));
         Assert.Equal([false, true], drivers.Drivers.Select(driver => driver.HasProblem));
         Assert.Equal("2 driver(s) no inventário; 1 com problema.", drivers.StatusMessage);
+
+        var slow = new DriversViewModel(services.GetRequiredService<IDriverService>(), services.GetRequiredService<IActionRunner>(),
+            services.GetRequiredService<ScriptedConfirmation>(), TimeSpan.FromMilliseconds(1));
+        await slow.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal((false, "A consulta excedeu o tempo limite."), (slow.LastRefreshSucceeded, slow.StatusMessage));
     }
 
     [Fact]

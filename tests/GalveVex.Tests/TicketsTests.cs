@@ -85,5 +85,12 @@ public sealed class TicketsTests(WindowsStandIn windows)
         Assert.Single(Directory.GetFiles(Path.Combine(paths.DataDirectory, "Reports"), "tickets-*.csv"));
         Assert.Equal((false, "O playbook exige confirmação para a etapa: Exportar tickets."), (unconfirmed.Success, unconfirmed.Message));
         Assert.Empty(unconfirmed.Outputs);
+
+        // A disabled playbook is still listed; running it reports the refusal.
+        await services.GetRequiredService<IAutomationService>().SaveAsync(automation.Playbooks[0] with { Enabled = false });
+        await automation.RefreshAsync();
+        automation.SelectedPlaybook = automation.Playbooks.Single(playbook => playbook.Id == "health-check");
+        await automation.RunCommand.ExecuteAsync(null);
+        Assert.Equal("Falha: Playbook não encontrado ou desativado.", automation.StatusMessage);
     }
 }

@@ -66,6 +66,11 @@ public sealed class ViewModelTests(WindowsStandIn windows)
         Assert.Equal(ActionRisk.Elevated, confirmation.Asked[0].Risk);
         Assert.Equal("QuickScan", windows.Read("security").GetProperty("Scans")[0].GetProperty("ScanType").GetString());
         Assert.Equal("Varredura solicitada ao Microsoft Defender.", security.StatusMessage);
+
+        // A database that can't be read fails the run's audit entry; the failure is shown.
+        File.WriteAllText(services.GetRequiredService<IApplicationPaths>().Current.DatabasePath, "não é um banco de dados");
+        await security.QuickScanCommand.ExecuteAsync(null);
+        Assert.StartsWith("Falha na varredura: ", security.StatusMessage);
     }
 
     [Fact]

@@ -79,8 +79,16 @@ public sealed partial class AutomationViewModel : ObservableObject
             return;
         }
 
-        // The current Windows user name is passed to the service together with true.
-        var result = await _service.RunAsync(SelectedPlaybook.Id, true, Environment.UserName);
-        StatusMessage = result.Message;
+        // The current Windows user name is passed to the service together with true. An exception
+        // becomes the status message.
+        try
+        {
+            var result = await _service.RunAsync(SelectedPlaybook.Id, true, Environment.UserName);
+            StatusMessage = result.Message;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Falha: " + ex.Message;
+        }
     }
 }

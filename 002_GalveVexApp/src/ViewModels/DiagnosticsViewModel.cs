@@ -67,8 +67,8 @@ namespace GalveVex.App.ViewModels
             var cancellation = _refreshCancellation = new();
             IsRefreshing = true;
             CancelRefreshCommand.NotifyCanExecuteChanged();
-            // Only InvalidOperationException and OperationCanceledException become a status
-            // message. Any other exception leaves RefreshAsync after the finally block has run.
+            // Only InvalidOperationException, OperationCanceledException and TimeoutException become
+            // a status message. Any other exception leaves RefreshAsync after the finally block has run.
             try
             {
                 // ConfigureAwait(true) resumes on the captured context, so the bound collections
@@ -87,7 +87,7 @@ namespace GalveVex.App.ViewModels
                 LastRefreshSucceeded = true;
                 StatusMessage = snapshot.Error ?? "Diagnóstico atualizado.";
             }
-            catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException)
+            catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or TimeoutException)
             { LastRefreshSucceeded = false; StatusMessage = ex.Message; }
             finally
             {

@@ -76,8 +76,8 @@ namespace GalveVex.App.ViewModels
             var cancellation = _refreshCancellation = new();
             IsRefreshing = true;
             CancelRefreshCommand.NotifyCanExecuteChanged();
-            // InvalidDriverDataException is handled here as well. Any other exception propagates
-            // to the caller once the finally block has run.
+            // InvalidDriverDataException and TimeoutException are handled here as well. Any other
+            // exception propagates to the caller once the finally block has run.
             try
             {
                 // Resuming on the captured context keeps the Drivers changes on the thread that
@@ -90,7 +90,7 @@ namespace GalveVex.App.ViewModels
                 LastRefreshSucceeded = true;
                 StatusMessage = inventory.Message;
             }
-            catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or InvalidDriverDataException)
+            catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException or InvalidDriverDataException or TimeoutException)
             { LastRefreshSucceeded = false; StatusMessage = ex.Message; }
             finally
             {
@@ -134,8 +134,12 @@ namespace GalveVex.App.ViewModels
                 var result = await _service.ExecuteAsync(request, new ActionExecutionContext(true, true, Environment.UserName)).ConfigureAwait(true);
                 StatusMessage = result.Success ? result.Message : "Falha: " + result.Message;
                 // The list is reloaded only after a successful install, while this method still
-                // holds the operation flag.
-                if (result.Success) await RefreshCoreAsync().ConfigureAwait(true);
+                // holds the operation flag. A failed reload keeps the install's message.
+                if (result.Success)
+                {
+                    try { await RefreshCoreAsync().ConfigureAwait(true); }
+                    catch (Exception ex) { StatusMessage = result.Message + " Lista de drivers não atualizada: " + ex.Message; }
+                }
             }
             catch (Exception ex)
             { StatusMessage = "Driver não instalado: " + ex.Message; }

@@ -66,23 +66,30 @@ public sealed partial class SecurityViewModel : ObservableObject
 
     /// <summary>
     /// The request that is previewed is the one executed. Cancelling leaves the displayed state
-    /// unchanged.
+    /// unchanged; an exception becomes the status message.
     /// </summary>
     private async Task RunQuickScanAsync()
     {
-        var request = _service.CreateActionRequest(SecurityActionKind.QuickDefenderScan);
-        var preview = await _actionRunner.PreviewAsync(request).ConfigureAwait(true);
-        if (!await _confirmation.ConfirmAsync(preview).ConfigureAwait(true))
+        try
         {
-            StatusMessage = "Varredura cancelada.";
-            return;
-        }
+            var request = _service.CreateActionRequest(SecurityActionKind.QuickDefenderScan);
+            var preview = await _actionRunner.PreviewAsync(request).ConfigureAwait(true);
+            if (!await _confirmation.ConfirmAsync(preview).ConfigureAwait(true))
+            {
+                StatusMessage = "Varredura cancelada.";
+                return;
+            }
 
-        var result = await _actionRunner.ExecuteAsync(
-                request, new ActionExecutionContext(true, false, Environment.UserName), null)
-            .ConfigureAwait(true);
-        // The control state is not queried again after the scan; RefreshAsync must be run to see
-        // any change.
-        StatusMessage = result.Success ? result.Message : "Falha: " + result.Message;
+            var result = await _actionRunner.ExecuteAsync(
+                    request, new ActionExecutionContext(true, false, Environment.UserName), null)
+                .ConfigureAwait(true);
+            // The control state is not queried again after the scan; RefreshAsync must be run to see
+            // any change.
+            StatusMessage = result.Success ? result.Message : "Falha: " + result.Message;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Falha na varredura: " + ex.Message;
+        }
     }
 }
