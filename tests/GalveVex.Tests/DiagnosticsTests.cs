@@ -79,9 +79,10 @@ public sealed class DiagnosticsTests(WindowsStandIn windows)
         Assert.StartsWith("O Windows não retornou dados de diagnóstico", main.Diagnostics.StatusMessage);
         Assert.StartsWith("Consulta incompleta", main.LoadStatus);
 
-        // A query slower than the refresh timeout ends the refresh with the timeout message.
-        var slow = new DiagnosticsViewModel(services.GetRequiredService<IDiagnosticService>(), services.GetRequiredService<IActionRunner>(),
-            services.GetRequiredService<ScriptedConfirmation>(), TimeSpan.FromMilliseconds(1));
+        // A query that Windows does not answer within the refresh timeout ends with the timeout message.
+        using var unanswered = ProgramServices.Create(change => change.AddSingleton<IPowerShellExecutor, UnansweredPowerShell>());
+        var slow = new DiagnosticsViewModel(unanswered.GetRequiredService<IDiagnosticService>(), unanswered.GetRequiredService<IActionRunner>(),
+            unanswered.GetRequiredService<ScriptedConfirmation>(), TimeSpan.FromMilliseconds(100));
         await slow.RefreshCommand.ExecuteAsync(null);
         Assert.Equal((false, "A consulta excedeu o tempo limite."), (slow.LastRefreshSucceeded, slow.StatusMessage));
     }

@@ -31,8 +31,9 @@ public sealed class DriversTests(WindowsStandIn windows)
         Assert.Equal([false, true], drivers.Drivers.Select(driver => driver.HasProblem));
         Assert.Equal("2 driver(s) no inventário; 1 com problema.", drivers.StatusMessage);
 
-        var slow = new DriversViewModel(services.GetRequiredService<IDriverService>(), services.GetRequiredService<IActionRunner>(),
-            services.GetRequiredService<ScriptedConfirmation>(), TimeSpan.FromMilliseconds(1));
+        using var unanswered = ProgramServices.Create(change => change.AddSingleton<IPowerShellExecutor, UnansweredPowerShell>());
+        var slow = new DriversViewModel(unanswered.GetRequiredService<IDriverService>(), unanswered.GetRequiredService<IActionRunner>(),
+            unanswered.GetRequiredService<ScriptedConfirmation>(), TimeSpan.FromMilliseconds(100));
         await slow.RefreshCommand.ExecuteAsync(null);
         Assert.Equal((false, "A consulta excedeu o tempo limite."), (slow.LastRefreshSucceeded, slow.StatusMessage));
     }

@@ -58,3 +58,15 @@ public sealed class ScriptedConfirmation : IActionConfirmationService
         return Task.FromResult(Answer);
     }
 }
+
+/// <summary>
+/// A Windows that does not answer: every script waits until it is cancelled.
+/// </summary>
+public sealed class UnansweredPowerShell : IPowerShellExecutor
+{
+    public async Task<string> ExecuteAsync(string script, CancellationToken cancellationToken = default)
+    {
+        await Task.Delay(Timeout.Infinite, cancellationToken);
+        return "";
+    }
+}
