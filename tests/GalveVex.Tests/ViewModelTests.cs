@@ -113,8 +113,9 @@ public sealed class ViewModelTests(WindowsStandIn windows)
 
         await workspace.SetSectionAsync("tools");
         await workspace.RunDiagnosticCommand.ExecuteAsync(null);
-        for (var i = 0; i < 50 && !workspace.ConsoleOutputBox.Contains("Default Gateway"); i++) await Task.Delay(20);
-        Assert.Contains("IPv4 Address. . . . . . . . . . . : 127.0.0.1", workspace.ConsoleOutputBox);
+        const string loopback = "IPv4 Address. . . . . . . . . . . : 127.0.0.1";
+        for (var i = 0; i < 250 && !workspace.ConsoleOutputBox.Contains(loopback); i++) await Task.Delay(20);
+        Assert.Contains(loopback, workspace.ConsoleOutputBox);
 
         await workspace.SetSectionAsync("clients");
         workspace.ClientNameInput = "Escritório Central";
