@@ -19,8 +19,13 @@ internal static class PowerShellCommand
     }
 
     /// <summary>
-    /// Quotes a value for a PowerShell single-quoted string, doubling every quote PowerShell reads
-    /// as single, the typographic ones included.
+    /// Quotes a value for a PowerShell single-quoted string.
     /// </summary>
-    public static string Quote(string value) => "'" + System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
+    public static string Quote(string value) => "'" + Escape(value) + "'";
+
+    /// <summary>
+    /// Doubles every quote PowerShell reads as single, the typographic ones included, so the value
+    /// stays inside a single-quoted string.
+    /// </summary>
+    public static string Escape(string value) => System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0");
 }

@@ -1,6 +1,7 @@
 using System.Management;
 using GalveVex.Core.Models;
 using GalveVex.Core.Services;
+using GalveVex.Infrastructure.Actions;
 
 namespace GalveVex.Infrastructure.Printers;
 
@@ -94,11 +95,11 @@ public sealed class PrinterService : IPrinterService
     }
 
     /// <summary>
-    /// Doubles single quotes, the typographic ones PowerShell also reads as quotes included, so
-    /// values stay inside PowerShell single-quoted strings.
+    /// Doubles single quotes, typographic ones too, so values stay inside PowerShell single-quoted
+    /// strings.
     /// </summary>
     private static string EscapePowerShell(string value)
     {
-        return System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0");
+        return PowerShellCommand.Escape(value);
     }
 }
