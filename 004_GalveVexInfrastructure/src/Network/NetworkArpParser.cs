@@ -1,9 +1,5 @@
 using System.Globalization;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using Microsoft.Extensions.Logging;
 using GalveVex.Core.Models;
 using GalveVex.Core.Services;
 

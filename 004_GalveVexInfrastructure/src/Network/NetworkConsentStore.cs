@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.Extensions.Logging;
 using GalveVex.Core.Services;
 
 namespace GalveVex.Infrastructure.Network;
