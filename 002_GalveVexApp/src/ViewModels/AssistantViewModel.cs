@@ -14,10 +14,10 @@ public sealed partial class AssistantViewModel : ObservableObject
     /// The generated Symptom and Summary properties raise change notifications; code uses those
     /// names, not the fields.
     /// </summary>
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string symptom = string.Empty;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string summary = string.Empty;
 
     public ObservableCollection<string> Questions { get; } = [];
@@ -54,7 +54,7 @@ public sealed partial class AssistantViewModel : ObservableObject
             RecommendedChecks.ReplaceWith(response.RecommendedChecks);
             SafeActions.ReplaceWith(response.SafeActions);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Summary = "Falha: " + ex.Message;
         }

@@ -15,7 +15,7 @@ public sealed partial class AutomationViewModel : ObservableObject
     private readonly IAutomationService _service;
     private readonly IActionConfirmationService _confirmation;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private AutomationPlaybook? selectedPlaybook;
 
     public ObservableCollection<AutomationPlaybook> Playbooks { get; } = new();
@@ -24,7 +24,7 @@ public sealed partial class AutomationViewModel : ObservableObject
 
     public IAsyncRelayCommand RunCommand { get; }
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string statusMessage = string.Empty;
 
     public AutomationViewModel(IAutomationService service, IActionConfirmationService confirmation)

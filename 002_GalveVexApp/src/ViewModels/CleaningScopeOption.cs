@@ -8,7 +8,7 @@ public sealed partial class CleaningScopeOption : ObservableObject
     /// <summary>
     /// Generates IsSelected with change notification, so a checkbox can bind to it two-way.
     /// </summary>
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool isSelected;
 
     public CleaningScopeOption(CleaningScope scope, string label, bool selected = false)

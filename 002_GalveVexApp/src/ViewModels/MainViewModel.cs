@@ -80,7 +80,7 @@ public sealed class MainViewModel : ObservableObject
         if (module is "computer" or "tools" or "clients" or "history" or "backup" or "settings")
         {
             try { await Workspace.SetSectionAsync(module); }
-            catch (System.Exception exception) { LoadStatus = "Não foi possível carregar o módulo: " + exception.Message; }
+            catch (Exception exception) { LoadStatus = "Não foi possível carregar o módulo: " + exception.Message; }
             return;
         }
         // A second selection while a query is in flight returns at once, so each module runs at
@@ -123,7 +123,7 @@ public sealed class MainViewModel : ObservableObject
             _loaded.Add(module);
             if (_currentModule == module) { LoadStatus = "Pronto · consulte o estado da operação na área de trabalho"; }
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             // The module is not marked loaded on failure, so selecting it again retries the query.
             if (_currentModule == module) { LoadStatus = "Falha ao carregar: " + exception.Message + ". Selecione novamente para tentar."; }
