@@ -81,8 +81,8 @@ namespace GalveVex.App.ViewModels
                 Recommendations.Clear(); foreach (var rec in snapshot.Recommendations) Recommendations.Add(rec);
                 // Blank or whitespace OS text shows as "Indisponível". Uptime is shown in days, hours
                 // and minutes; the snapshot's Error, when a part failed, becomes the status.
-                OperatingSystem = string.IsNullOrWhiteSpace(snapshot.OperatingSystem) ? "Indisponível" : snapshot.OperatingSystem!;
-                OsVersion = string.IsNullOrWhiteSpace(snapshot.OsVersion) ? "Indisponível" : snapshot.OsVersion!;
+                OperatingSystem = string.IsNullOrWhiteSpace(snapshot.OperatingSystem) ? "Indisponível" : snapshot.OperatingSystem;
+                OsVersion = string.IsNullOrWhiteSpace(snapshot.OsVersion) ? "Indisponível" : snapshot.OsVersion;
                 UptimeText = $"{(int)snapshot.Uptime.TotalDays} d {snapshot.Uptime.Hours} h {snapshot.Uptime.Minutes} min";
                 LastRefreshSucceeded = true;
                 StatusMessage = snapshot.Error ?? "Diagnóstico atualizado.";

@@ -29,10 +29,10 @@ public sealed partial class NetworkMapNode : ObservableObject
     {
         NetworkDeviceRole.Local => "Este computador",
         NetworkDeviceRole.Gateway => "Gateway configurado",
-        _ => string.IsNullOrWhiteSpace(Device.HostName) ? "Host observado" : Device.HostName!
+        _ => string.IsNullOrWhiteSpace(Device.HostName) ? "Host observado" : Device.HostName
     };
-    public string NameText => string.IsNullOrWhiteSpace(Device.HostName) ? "Não resolvido" : Device.HostName!;
-    public string MacText => string.IsNullOrWhiteSpace(Device.MacAddress) ? "Não observado" : Device.MacAddress!;
+    public string NameText => string.IsNullOrWhiteSpace(Device.HostName) ? "Não resolvido" : Device.HostName;
+    public string MacText => string.IsNullOrWhiteSpace(Device.MacAddress) ? "Não observado" : Device.MacAddress;
     /// <summary>
     /// Latency is shown only for a probed device that has a value; a probed device without one
     /// still reads "Não medida".
