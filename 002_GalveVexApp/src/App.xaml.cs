@@ -16,12 +16,12 @@ namespace GalveVex.App;
 
 public partial class App : Application
 {
+    private IHost? _host;
+    private string? _logsDirectory;
     /// <summary>
     /// Set once the fatal-error dialog is shown, so later UI failures neither open a second dialog
     /// nor call Shutdown again.
     /// </summary>
-    private IHost? _host;
-    private string? _logsDirectory;
     private bool _closingAfterFatalError;
     public App()
     {
