@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalveVex.Core.Models;
 using GalveVex.Core.Services;
+using GalveVex.Infrastructure.Network;
 
 namespace GalveVex.App.ViewModels;
 
@@ -39,7 +40,7 @@ public sealed partial class NetworkViewModel : ObservableObject
     public string ScanRangeLabel => SelectedAdapter is not { } selectedAdapter
         ? "A varredura ficará disponível após selecionar um adaptador."
         : $"Escopo ICMP: {selectedAdapter.ScanCidr} · " +
-          $"{NetworkAddressing.GetScanAddresses(selectedAdapter).Count} IPs · 16 consultas simultâneas";
+          $"{NetworkAddressing.GetScanAddresses(selectedAdapter).Count} IPs · {NetworkTopologyScanner.MaxConcurrentProbes} consultas simultâneas";
 
     public string ConsentLabel => HasConsent
         ? "Autorização registrada. Confirme que pode consultar a rede selecionada."
