@@ -9,8 +9,6 @@ internal sealed class MaintenanceQuery
     private readonly object _sync = new();
     private readonly List<Task> _pending = new();
 
-    public MaintenanceQuery() { }
-
     internal static TimeSpan ValidateTimeout(TimeSpan timeout)
     {
         // WaitAsync rejects timeouts above uint.MaxValue - 1 milliseconds, so the range is checked
